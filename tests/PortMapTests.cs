@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace WindowsFormsApplication5
+{
+    // Starts the program once, on a free loopback port, with maps that point at a backend of the test's own.
+    public class PortMapTests
+    {
+        static TcpListener backend = new TcpListener(IPAddress.Loopback, 0);
+        static StringWriter console = new StringWriter();
+        static int port;
+
+        static PortMapTests()
+        {
+            backend.Start();
+            port = FreePort();
+            String to_backend = "127.0.0.1:" + ((IPEndPoint)backend.LocalEndpoint).Port;
+            Console.SetOut(console);
+            String[] args = { port.ToString(), "www.site-one.test=" + to_backend, "a.test=" + to_backend,
+                "www.down.test=127.0.0.1:" + FreePort() };
+            Thread thread_main = new Thread(() => 端口映射.Main(args));
+            thread_main.IsBackground = true;
+            thread_main.Start();
+            while (端口映射.Port != port || 端口映射.maps.Count < 3)
+            {
+                Thread.Sleep(10);
+            }
+        }
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int free = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return free;
+        }
+
+        // Sends the request and reads until the program ends the connection.
+        static byte[] Send(String request)
+        {
+            Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            for (int i = 0; !client.Connected; i++)
+            {
+                try { client.Connect(IPAddress.Loopback, port); }
+                catch (SocketException) { if (i > 100) throw; Thread.Sleep(50); }
+            }
+            client.ReceiveTimeout = 10000;
+            client.Send(Encoding.ASCII.GetBytes(request));
+            MemoryStream got = new MemoryStream();
+            byte[] buffer = new byte[8192];
+            int length;
+            while ((length = client.Receive(buffer)) > 0)
+            {
+                got.Write(buffer, 0, length);
+            }
+            client.Close();
+            return got.ToArray();
+        }
+
+        [Fact]
+        public void MappedHostReachesBackendWithForwardedFor()
+        {
+            String request = "GET / HTTP/1.1\r\nHost: www.site-one.test\r\n\r\n";
+            String reply = "HTTP/1.0 200 OK\r\nContent-Length: 3\r\n\r\none";
+            String received = null;
+            Thread thread_backend = new Thread(() =>
+            {
+                Socket s = backend.AcceptSocket();
+                byte[] buffer = new byte[8192];
+                received = "";
+                while (!received.EndsWith("\r\n\r\n"))
+                {
+                    received += Encoding.ASCII.GetString(buffer, 0, s.Receive(buffer));
+                }
+                s.Send(Encoding.ASCII.GetBytes(reply));
+                s.Close();
+            });
+            thread_backend.Start();
+            long in_before = 端口映射.TotalInBytes;
+            long out_before = 端口映射.TotalOutBytes;
+
+            byte[] got = Send(request);
+
+            thread_backend.Join();
+            Assert.Equal("GET / HTTP/1.1\r\nHost: www.site-one.test\r\nX_FORWARDED_FOR: 127.0.0.1\r\n\r\n", received);
+            Assert.Equal(reply, Encoding.ASCII.GetString(got));
+            Assert.Equal(request.Length, 端口映射.TotalInBytes - in_before);
+            Assert.Equal(reply.Length, 端口映射.TotalOutBytes - out_before);
+        }
+    }
+}

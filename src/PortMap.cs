@@ -182,6 +182,7 @@ namespace WindowsFormsApplication5
                     Boolean ok = this.InitRemoteSocket();
                     if (!ok)
                     {
+                        LocalSocket.Close();
                         throw new Exception("Init Remote Socket fail!");
                     }
 

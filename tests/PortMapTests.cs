@@ -93,5 +93,30 @@ namespace WindowsFormsApplication5
             Assert.Equal(request.Length, 端口映射.TotalInBytes - in_before);
             Assert.Equal(reply.Length, 端口映射.TotalOutBytes - out_before);
         }
+
+        // No Host line, a mapped name under 8 characters, a host missing from the map, a backend that is down.
+        [Theory]
+        [InlineData("")]
+        [InlineData("Host: a.test\r\n")]
+        [InlineData("Host: www.unknown.test\r\n")]
+        [InlineData("Host: www.down.test\r\n")]
+        public void RefusedRequestEndsConnectionAndReachesNoBackend(String host_line)
+        {
+            byte[] got = Send("GET / HTTP/1.1\r\n" + host_line + "\r\n");
+
+            Assert.Empty(got);
+            Assert.False(backend.Pending());
+        }
+
+        [Fact]
+        public void ConsoleShowsErrorAndTotals()
+        {
+            Send("GET / HTTP/1.1\r\nHost: www.down.test\r\n\r\n");
+            for (int i = 0; i < 100 && !console.ToString().Contains("Init Remote Socket fail!"); i++)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.Contains("last_error: local_listener Error message:Init Remote Socket fail! TotalInBytes: ", console.ToString());
+        }
     }
 }

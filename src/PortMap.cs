@@ -16,6 +16,7 @@ namespace WindowsFormsApplication5
         byte[] RemoteBuffer = new byte[BufferLength];
         Boolean local_stop_signal = false;
         Boolean remote_stop_signal = false;
+        long body_left = 0;
         public String last_error;
 
         Thread thread_remote;
@@ -94,7 +95,7 @@ namespace WindowsFormsApplication5
             }
             catch (Exception e)
             {
-                last_error = "Connect to Remote fail:" + e.GetHashCode();
+                last_error = "Connect to Remote fail:" + e.Message;
                 return false;
             }
             // The reply pump starts only after Connect succeeds, so remote_listener always has a
@@ -127,11 +128,11 @@ namespace WindowsFormsApplication5
         /// <summary>
         /// msg goes just before the blank line that ends the headers. Because msg starts with
         /// "\r\n", it becomes a header line of its own. A chunk with no "\r\n\r\n" is returned
-        /// unchanged, so body-only chunks pass through as they are.
+        /// unchanged. Latin1 turns each byte into one char and back, so the body stays as it was.
         /// </summary>
         byte[] header_appand_msg(byte[] base_byte, String msg)
         {
-            String str1 = Encoding.Default.GetString(base_byte);
+            String str1 = Encoding.Latin1.GetString(base_byte);
             String[] tmps = str1.Split(new String[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
 
             if (tmps.Count() != 2)
@@ -140,7 +141,7 @@ namespace WindowsFormsApplication5
             }
             String str_tmp1 = tmps[0];
             String str_tmp2 = tmps[1];
-            return Encoding.Default.GetBytes(str_tmp1 + msg + "\r\n\r\n" + str_tmp2);
+            return Encoding.Latin1.GetBytes(str_tmp1 + msg + "\r\n\r\n" + str_tmp2);
         }
 
         byte[] respond_header_modify(byte[] base_byte_header, String str_socket1, String str_socket2)
@@ -182,19 +183,34 @@ namespace WindowsFormsApplication5
                     Boolean ok = this.InitRemoteSocket();
                     if (!ok)
                     {
-                        LocalSocket.Close();
                         throw new Exception("Init Remote Socket fail!");
                     }
 
                     // Counts the bytes received from the client, not the larger forwarded buffer
                     // that carries the added header.
-                    global::端口映射.TotalInBytes += length;
+                    Interlocked.Add(ref global::端口映射.TotalInBytes, length);
 
                     String Local_ip = ((IPEndPoint)LocalSocket.RemoteEndPoint).Address.ToString();
                     String Local_ip_str = "\r\nX_FORWARDED_FOR: " + Local_ip;
                     byte[] received = new byte[length];
                     Array.Copy(this.LocalBuffer, received, length);
-                    byte[] forward = header_appand_msg(received, Local_ip_str); // add x_q
+                    // Chunks go on unchanged while the request's Content-Length is not used up:
+                    // they are body. The chunk that ends the headers gets the line.
+                    byte[] forward = received;
+                    if (body_left > 0)
+                    {
+                        body_left -= length;
+                    }
+                    else
+                    {
+                        forward = header_appand_msg(received, Local_ip_str); // add x_q
+                        String[] head_body = Encoding.Latin1.GetString(received).Split(new String[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
+                        int at = head_body[0].IndexOf("\r\nContent-Length:", StringComparison.OrdinalIgnoreCase);
+                        if (head_body.Length == 2 && at >= 0 && long.TryParse(head_body[0].Substring(at + 17).Split('\r')[0], out body_left))
+                        {
+                            body_left -= head_body[1].Length;
+                        }
+                    }
 
                     RemoteSocket.Send(forward, 0, forward.Length, SocketFlags.None);
                     // A zero-length receive means the client finished sending. Only half of each
@@ -213,11 +229,17 @@ namespace WindowsFormsApplication5
                 this.local_stop_signal = true;
                 this.last_error = "local_listener Error message:" + e.Message;
             }
-            // Whichever pump finishes second sees both flags set and closes both sockets.
-            if (remote_stop_signal && local_stop_signal)
+            // Whichever pump finishes second sees both flags set and closes both sockets; the
+            // barrier lets each see the other's flag. Where the reply pump never started, this one
+            // closes them.
+            Thread.MemoryBarrier();
+            if ((remote_stop_signal || thread_remote == null) && local_stop_signal)
             {
                 LocalSocket.Close();
-                RemoteSocket.Close();
+                if (RemoteSocket != null)
+                {
+                    RemoteSocket.Close();
+                }
             }
         }
 
@@ -231,7 +253,7 @@ namespace WindowsFormsApplication5
                 while (true)
                 {
                     length = RemoteSocket.Receive(this.RemoteBuffer);
-                    global::端口映射.TotalOutBytes += length;
+                    Interlocked.Add(ref global::端口映射.TotalOutBytes, length);
                     LocalSocket.Send(this.RemoteBuffer, 0, length, SocketFlags.None);
                     // A zero-length read means the remote finished. The client's send side is shut
                     // down so it sees the end of the reply.
@@ -249,6 +271,7 @@ namespace WindowsFormsApplication5
                 this.remote_stop_signal = true;
                 this.last_error = "remote_listener Error message:" + e.Message;
             }
+            Thread.MemoryBarrier();
             if (remote_stop_signal && local_stop_signal)
             {
                 LocalSocket.Close();

@@ -24,8 +24,6 @@ namespace WindowsFormsApplication5
         public PortMap(Socket LocalSocket)
         {
             this.LocalSocket = LocalSocket;
-            IPEndPoint l = (IPEndPoint)LocalSocket.LocalEndPoint;
-            String local = l.Address.ToString();
         }
 
         public Boolean InitRemoteSocket()
@@ -36,7 +34,6 @@ namespace WindowsFormsApplication5
             {
                 return true;
             }
-            String local = ((IPEndPoint)LocalSocket.LocalEndPoint).Address.ToString();        // localhost
             String remote = null;                                                      // remote ip
             int remote_port = global::端口映射.Port;// we do not use it.
             // extract message from buffer

@@ -68,8 +68,7 @@ namespace WindowsFormsApplication5
             }
 
             // 获取远程主机port和address  192.168.177.237:80
-            String str1 = remote;
-            strtmp = str1.Split(new String[] { ":" }, 2, StringSplitOptions.RemoveEmptyEntries);
+            strtmp = remote.Split(new String[] { ":" }, 2, StringSplitOptions.RemoveEmptyEntries);
             if (strtmp.Length == 2)
             {
                 remote = strtmp[0];
@@ -82,8 +81,7 @@ namespace WindowsFormsApplication5
             }
             // The mapped address must be a literal IP. A host name makes IPAddress.Parse throw.
             IPAddress ip = IPAddress.Parse(remote);
-            int port = Convert.ToInt32(remote_port);
-            IPEndPoint ie = new IPEndPoint(ip, port);
+            IPEndPoint ie = new IPEndPoint(ip, remote_port);
             // we 重新生成一个发生方端口，用于连接目标机
             RemoteSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
